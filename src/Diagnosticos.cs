@@ -36,6 +36,9 @@ namespace TalteRio
     // porta 53 do servidor escolhido — sem o cache do Windows, para medir o servidor em si.
     public static class DnsProbe
     {
+        /// <summary>{ endereço, nome } dos DNS públicos comparados; a chave dns_publicos do config troca.</summary>
+        public static string[][] PublicServers = { new[] { "8.8.8.8", "Google Public DNS" },
+                                                   new[] { "1.1.1.1", "Cloudflare DNS" } };
         public static readonly string[] Domains = { "google.com", "youtube.com", "facebook.com",
                                                     "whatsapp.com", "netflix.com", "gov.br" };
         /// <summary>
@@ -55,8 +58,7 @@ namespace TalteRio
             var servers = new List<DnsServerResult>();
             foreach (var ip in systemServers)
                 servers.Add(new DnsServerResult { Server = ip, Label = "DNS da conexão (provedor/roteador)" });
-            foreach (var known in new[] { new[] { "8.8.8.8", "Google Public DNS" },
-                                          new[] { "1.1.1.1", "Cloudflare DNS" } })
+            foreach (var known in PublicServers)
             {
                 bool dup = false;
                 // The loop does not stop at the first match, so every matching entry gets the

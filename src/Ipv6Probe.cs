@@ -12,7 +12,7 @@ namespace TalteRio
         /// Each entry is { literal IPv6 address, display name }; the address is parsed with
         /// IPAddress.Parse when added as a ping target, so it must stay a valid literal.
         /// </summary>
-        public static readonly string[][] Targets = {
+        public static string[][] Targets = {
             new[] { "2001:4860:4860::8888", "Google (IPv6)" },
             new[] { "2606:4700:4700::1111", "Cloudflare (IPv6)" },
         };

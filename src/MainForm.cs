@@ -107,6 +107,8 @@ namespace TalteRio
             // The config must be loaded before LoadCustomer and BuildUi, because both read saved
             // values from it.
             config = Config.Load();
+            DnsProbe.PublicServers = Pairs(Config.Get(config, "dns_publicos", null), DnsProbe.PublicServers);
+            Ipv6Probe.Targets = Pairs(Config.Get(config, "alvos_ipv6", null), Ipv6Probe.Targets);
             LoadCustomer();
             BuildUi();
 
@@ -1311,6 +1313,15 @@ namespace TalteRio
             config["plano_down"] = customer.PlanDown.ToString(CultureInfo.InvariantCulture);
             config["plano_up"] = customer.PlanUp.ToString(CultureInfo.InvariantCulture);
             Config.Save(config);
+        }
+
+        /// <summary>Linhas "endereço nome" do config; sem a chave, os valores de fábrica.</summary>
+        static string[][] Pairs(string text, string[][] defaults)
+        {
+            if (text == null) { return defaults; }
+            List<string[]> list = new List<string[]>();
+            foreach (TargetSpec t in DiagnosisOptions.ParseTargets(text)) { list.Add(new[] { t.Host, t.Name }); }
+            return list.ToArray();
         }
 
         public static string ReportsFolder
