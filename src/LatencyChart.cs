@@ -79,7 +79,7 @@ namespace TalteRio
                 {
                     float y = plot.Bottom - plot.Height * m / 4f;
                     g.DrawLine(grid, plot.Left, y, plot.Right, y);
-                    string label = (top * m / 4).ToString("0", Fmt.Br) + " ms";
+                    string label = (top * m / 4).ToString("0.#", Fmt.Br) + " ms";
                     Size size = TextRenderer.MeasureText(label, Theme.Small);
                     TextRenderer.DrawText(g, label, Theme.Small, new Point(plot.Left - size.Width - s(4), (int)y - size.Height / 2), Theme.Muted);
                 }

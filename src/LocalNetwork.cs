@@ -34,7 +34,7 @@ namespace TalteRio
                 new[] { "Computador", Computer },
                 new[] { "Tipo de conexão", ConnectionType },
                 new[] { "Endereço IPv4", Ipv4 },
-                new[] { "Gateway (roteador)", Gateway != null ? Gateway.ToString() : "nenhum" },
+                new[] { "Gateway", Gateway != null ? Gateway.ToString() : "nenhum" },
                 new[] { "Servidores DNS", string.Join(", ", dns.ToArray()) },
                 new[] { "Endereço IPv6", Ipv6.Length > 0 ? Ipv6 : "nenhum" },
                 new[] { "Gateway IPv6", Ipv6Gateway },
@@ -42,12 +42,12 @@ namespace TalteRio
             if (Wifi)
             {
                 rows.Add(new[] { "Rede Wi-Fi (SSID)", WifiSsid });
-                rows.Add(new[] { "Ponto de acesso (BSSID)", WifiBssid });
+                rows.Add(new[] { "BSSID", WifiBssid });
                 rows.Add(new[] { "Sinal Wi-Fi", WifiSignal >= 0 ? WifiSignal + "%" : "" });
-                rows.Add(new[] { "Taxa Wi-Fi (recepção / transmissão)", WifiRx.Length > 0 ? WifiRx + " / " + WifiTx + " Mbps" : "" });
+                rows.Add(new[] { "Taxa Wi-Fi", WifiRx.Length > 0 ? WifiRx + " / " + WifiTx + " Mbps" : "" });
             }
             rows.Add(new[] { "IP público", PublicIp });
-            rows.Add(new[] { "Provedor (visto na internet)", PublicOrg });
+            rows.Add(new[] { "Provedor", PublicOrg });
             return rows;
         }
     }

@@ -106,7 +106,9 @@ namespace TalteRio
             try
             {
                 string name = Dns.GetHostEntry(a).HostName;
-                return name == a.ToString() ? "" : name;
+                // Sem nome reverso, volta o próprio endereço em texto.
+                IPAddress literal;
+                return IPAddress.TryParse(name, out literal) ? "" : name;
             }
             catch { return ""; }
         }

@@ -61,7 +61,7 @@ namespace TalteRio
             g.DefaultCellStyle.ForeColor = Ink;
             g.DefaultCellStyle.SelectionBackColor = CyanSoft;
             g.DefaultCellStyle.SelectionForeColor = Ink;
-            g.RowTemplate.Height = S(26);
+            g.RowTemplate.Height = S(30);
         }
 
         public static void StyleButton(Button b, bool primary)
