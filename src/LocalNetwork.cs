@@ -156,14 +156,11 @@ namespace TalteRio
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     RedirectStandardOutput = true,
-                    RedirectStandardError = true,
                     // Os comandos do console escrevem na página de código OEM (850 no Brasil).
                     StandardOutputEncoding = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage),
                 };
                 using (Process p = Process.Start(psi))
                 {
-                    p.ErrorDataReceived += delegate { };
-                    p.BeginErrorReadLine();
                     string output = p.StandardOutput.ReadToEnd();
                     p.WaitForExit(15000);
                     return output;

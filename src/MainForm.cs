@@ -1315,7 +1315,7 @@ namespace TalteRio
             Config.Save(config);
         }
 
-        /// <summary>Linhas "endereço nome" do config; sem a chave, os valores de fábrica.</summary>
+        /// <summary>Linhas "endereço nome" do config; sem a chave, ficam os valores atuais.</summary>
         static string[][] Pairs(string text, string[][] defaults)
         {
             if (text == null) { return defaults; }

@@ -122,17 +122,11 @@ static int handle_ok(void *handle, int family)
            h->family == family;
 }
 
-/* Ttl/Tos from IP_OPTION_INFORMATION (x64: Ttl at 0, Tos at 1). */
-static void read_options(const void *opts, int *ttl, int *tos)
+/* Ttl from IP_OPTION_INFORMATION (x64: Ttl at offset 0). */
+static int read_ttl(const void *opts)
 {
-    *ttl = DEFAULT_TTL;
-    *tos = 0;
-    if (opts) {
-        const uint8_t *o = opts;
-        if (o[0] > 0)
-            *ttl = o[0];
-        *tos = o[1];
-    }
+    const uint8_t *o = opts;
+    return o && o[0] > 0 ? o[0] : DEFAULT_TTL;
 }
 
 /* Wait for a readable socket until deadline; returns >0 ready, 0 timeout, <0 error. */
@@ -218,16 +212,13 @@ EXPORT uint32_t IcmpSendEcho2(void *handle, void *event, void *apcRoutine,
         (requestSize && !requestData))
         goto fail;
 
-    int ttl, tos;
-    read_options(requestOptions, &ttl, &tos);
+    int ttl = read_ttl(requestOptions);
 
     fd = socket(AF_INET, SOCK_RAW | SOCK_CLOEXEC, IPPROTO_ICMP);
     if (fd < 0)
         goto fail;
     if (setsockopt(fd, IPPROTO_IP, IP_TTL, &ttl, sizeof ttl) < 0)
         goto fail;
-    if (tos)
-        setsockopt(fd, IPPROTO_IP, IP_TOS, &tos, sizeof tos);
     /* only echo reply, unreachable and time exceeded */
     struct icmp_filter filt = {
         .data = ~((1u << ICMP_ECHOREPLY) | (1u << ICMP_DEST_UNREACH) |
@@ -255,9 +246,6 @@ EXPORT uint32_t IcmpSendEcho2(void *handle, void *event, void *apcRoutine,
     memset(&dst, 0, sizeof dst);
     dst.sin_family = AF_INET;
     memcpy(&dst.sin_addr, &destAddr, 4);
-    /* multicast/broadcast replies come from other hosts */
-    int any_src = (((uint8_t *)&destAddr)[0] & 0xf0) == 0xe0 ||
-                  destAddr == 0xffffffffu;
 
     int64_t sent = now_ns();
     int64_t deadline = sent + (int64_t)timeoutMs * 1000000LL;
@@ -295,7 +283,7 @@ EXPORT uint32_t IcmpSendEcho2(void *handle, void *event, void *apcRoutine,
         if (ic[0] == ICMP_ECHOREPLY) {
             if (get_be16(ic + 4) != id || get_be16(ic + 6) != seq)
                 continue;
-            if (!any_src && from.sin_addr.s_addr != destAddr)
+            if (from.sin_addr.s_addr != destAddr)
                 continue;
             st = IP_SUCCESS;
             dlen = iclen - 8;
@@ -332,8 +320,6 @@ EXPORT uint32_t IcmpSendEcho2(void *handle, void *event, void *apcRoutine,
             putptr(rb + 16, rb + REPLY4_SIZE);
         }
         rb[24] = buf[8];                          /* TTL */
-        rb[25] = buf[1];                          /* TOS */
-        rb[26] = (buf[6] & 0x40) ? 0x02 : 0;      /* DF -> IP_FLAG_DF */
         free(pkt);
         free(buf);
         close(fd);
@@ -358,7 +344,7 @@ EXPORT uint32_t Icmp6SendEcho2(void *handle, void *event, void *apcRoutine,
                                void *replyBuffer, uint32_t replySize,
                                uint32_t timeoutMs)
 {
-    (void)event; (void)apcRoutine; (void)apcContext;
+    (void)event; (void)apcRoutine; (void)apcContext; (void)sourceAddress;
     uint8_t *rb = replyBuffer;
     uint32_t status = IP_GENERAL_FAILURE;
     int fd = -1;
@@ -374,36 +360,20 @@ EXPORT uint32_t Icmp6SendEcho2(void *handle, void *event, void *apcRoutine,
     dst.sin6_family = AF_INET6;
     memcpy(&dst.sin6_addr, (uint8_t *)destAddress + 8, 16);
     memcpy(&dst.sin6_scope_id, (uint8_t *)destAddress + 24, 4);
-    int any_src = dst.sin6_addr.s6_addr[0] == 0xff; /* multicast */
 
-    int hops, tclass;
-    read_options(requestOptions, &hops, &tclass);
+    int hops = read_ttl(requestOptions);
 
     fd = socket(AF_INET6, SOCK_RAW | SOCK_CLOEXEC, IPPROTO_ICMPV6);
     if (fd < 0)
         goto fail;
     if (setsockopt(fd, IPPROTO_IPV6, IPV6_UNICAST_HOPS, &hops, sizeof hops) < 0)
         goto fail;
-    setsockopt(fd, IPPROTO_IPV6, IPV6_MULTICAST_HOPS, &hops, sizeof hops);
-    if (tclass)
-        setsockopt(fd, IPPROTO_IPV6, IPV6_TCLASS, &tclass, sizeof tclass);
     struct icmp6_filter filt;
     ICMP6_FILTER_SETBLOCKALL(&filt);
     ICMP6_FILTER_SETPASS(ICMP6_ECHO_REPLY, &filt);
     ICMP6_FILTER_SETPASS(ICMP6_DST_UNREACH, &filt);
     ICMP6_FILTER_SETPASS(ICMP6_TIME_EXCEEDED, &filt);
     setsockopt(fd, IPPROTO_ICMPV6, ICMP6_FILTER, &filt, sizeof filt);
-
-    /* optional source address; if it can't be bound, let the kernel choose */
-    if (sourceAddress) {
-        struct sockaddr_in6 src;
-        memset(&src, 0, sizeof src);
-        src.sin6_family = AF_INET6;
-        memcpy(&src.sin6_addr, (uint8_t *)sourceAddress + 8, 16);
-        memcpy(&src.sin6_scope_id, (uint8_t *)sourceAddress + 24, 4);
-        if (!IN6_IS_ADDR_UNSPECIFIED(&src.sin6_addr))
-            (void)bind(fd, (struct sockaddr *)&src, sizeof src);
-    }
 
     uint32_t tag = next_tag();
     uint16_t id = (uint16_t)(tag >> 16), seq = (uint16_t)tag;
@@ -450,7 +420,7 @@ EXPORT uint32_t Icmp6SendEcho2(void *handle, void *event, void *apcRoutine,
         if (buf[0] == ICMP6_ECHO_REPLY) {
             if (get_be16(buf + 4) != id || get_be16(buf + 6) != seq)
                 continue;
-            if (!any_src && memcmp(&from.sin6_addr, &dst.sin6_addr, 16) != 0)
+            if (memcmp(&from.sin6_addr, &dst.sin6_addr, 16) != 0)
                 continue;
             st = IP_SUCCESS;
             dlen = (size_t)n - 8;
