@@ -104,7 +104,7 @@ namespace TalteRio
 
             // -1 matches no channel, so nothing is highlighted when the own network is on the
             // other band or absent.
-            int own = Survey.Own != null && Survey.Own.Is24 == b24 ? Survey.Own.Channel : -1;
+            int own = Survey.Own != null && Survey.Own.Is24 == b24 && !Survey.Own.Is6 ? Survey.Own.Channel : -1;
             foreach (int channel in channels)
             {
                 // The suggested channel is coloured only on the band of the own network.
@@ -196,7 +196,7 @@ namespace TalteRio
                 // "+2".
                 if (count[network.Channel] > 1)
                     label += " +" + (count[network.Channel] - 1);
-                Size size = TextRenderer.MeasureText(label, Theme.Small);
+                Size size = TextRenderer.MeasureText(label, network.Own ? Theme.Bold : Theme.Small);
                 TextRenderer.DrawText(g, label, network.Own ? Theme.Bold : Theme.Small,
                     new Point((int)(center - size.Width / 2), (int)top - size.Height),
                     network.Own ? Theme.Navy800 : Theme.Muted);

@@ -1417,9 +1417,10 @@ namespace TalteRio
             }
             catch (Exception ex)
             {
-                // Any failure is written to erro.txt. Close still runs, so an unattended run
-                // always ends.
-                File.WriteAllText(Path.Combine(autoOut, "erro.txt"), ex.ToString());
+                // Any failure is written to erro.txt when the folder allows it. Close still runs,
+                // so an unattended run always ends.
+                try { File.WriteAllText(Path.Combine(autoOut, "erro.txt"), ex.ToString()); }
+                catch { }
             }
             Close();
         }

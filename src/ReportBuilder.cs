@@ -255,9 +255,9 @@ namespace TalteRio
             Cards(sb, d);
 
             // The && operator binds tighter than ||, so both branches require a non-null customer.
-            // The box appears if any text field is non-blank, or if only a download plan was
+            // The box appears if any text field is non-blank, or if only a plan value was
             // entered.
-            if (c != null && (c.Name + c.Contact + c.Address + c.Provider + c.Circuit + c.Protocol + c.Problem).Trim().Length > 0 || (c != null && c.PlanDown > 0))
+            if (c != null && (c.Name + c.Contact + c.Address + c.Provider + c.Circuit + c.Protocol + c.Problem).Trim().Length > 0 || (c != null && (c.PlanDown > 0 || c.PlanUp > 0)))
             {
                 sb.Append("<div class=\"box\"><h2>Dados do cliente e do chamado</h2><table class=\"kv\">");
                 Row(sb, "Cliente", c.Name); Row(sb, "Contato", c.Contact); Row(sb, "Endereço da instalação", c.Address);

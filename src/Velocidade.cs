@@ -123,8 +123,8 @@ namespace TalteRio
             }
             r.LivePhase = "download";
             r.DownMbps = Measure(true, downUrl, r, cancel);
-            // A cancel between phases skips upload, leaving UpMbps at -1.
-            if (cancel()) return;
+            // A cancel between phases skips upload, leaving UpMbps at -1, and clears the phase.
+            if (cancel()) { r.LivePhase = ""; return; }
             r.LivePhase = "upload";
             r.UpMbps = Measure(false, upUrl, r, cancel);
             r.LivePhase = "";
@@ -221,6 +221,10 @@ namespace TalteRio
                 prevB = now; prevS = sec;
                 if (errors > 18) break;
             }
+            // Bytes and time are both read when the measurement ends, before the workers are
+            // stopped, so the window runs from the warmup snapshot to this point.
+            long endBytes = Interlocked.Read(ref total);
+            double endSec = sw.Elapsed.TotalSeconds - secAt;
             // Done must be set before the aborts. Then the errors the aborts cause hit the done
             // check in the catch and are not counted.
             done.Set();
@@ -228,11 +232,6 @@ namespace TalteRio
                 foreach (var req in requests)
                     try { req.Abort(); } catch { }
             foreach (var t in threads) t.Join(3000);
-
-            long endBytes = Interlocked.Read(ref total);
-            // Bytes and time are both read after the workers stop, so the window runs from the
-            // warmup snapshot to this point.
-            double endSec = sw.Elapsed.TotalSeconds - secAt;
             // Returns -1 if cancelled before warmup or if nothing arrived after it. An earlier
             // error message is kept.
             if (bytesAt < 0 || endSec <= 0 || endBytes - bytesAt <= 0)
