@@ -1086,8 +1086,8 @@ namespace TalteRio
                 cardLoss.Set(Fmt.Pct(worstLoss), "pior destino", Theme.Of(worstLevel));
                 // Latency: 150 ms and above is bad, 80 ms and above is a warning. Jitter: 40 ms
                 // and above is bad, 20 ms and above is a warning.
-                cardLatency.Set(Fmt.Ms(sumAvg) + " ms", "destinos da internet", sumAvg >= 150 ? Theme.Down : (sumAvg >= 80 ? Theme.Warn : Theme.Up));
-                cardJitter.Set(Fmt.Ms(worstJit) + " ms", "variação da latência", worstJit >= 40 ? Theme.Down : (worstJit >= 20 ? Theme.Warn : Theme.Up));
+                cardLatency.Set(Fmt.Ms(sumAvg) + " ms", "destinos da internet", sumAvg >= Analyzer.LatencyBad ? Theme.Down : (sumAvg >= Analyzer.LatencyWarn ? Theme.Warn : Theme.Up));
+                cardJitter.Set(Fmt.Ms(worstJit) + " ms", "variação da latência", worstJit >= Analyzer.JitterBad ? Theme.Down : (worstJit >= Analyzer.JitterWarn ? Theme.Warn : Theme.Up));
                 int outages = d.InternetOutages().Count;
                 cardDrops.Set(outages.ToString(), "internet fora do ar", outages > 0 ? Theme.Down : Theme.Up);
             }
@@ -1198,7 +1198,7 @@ namespace TalteRio
                 SetCell(r, 4, s.Recv);
                 SetCell(r, 5, s.Sent > 0 ? Fmt.Pct(s.LossPct) : "-");
                 // Loss colours: 3% and above is bad, 1% and above is a warning.
-                r.Cells[5].Style.ForeColor = s.LossPct >= 3 ? Theme.Down : (s.LossPct >= 1 ? Theme.Warn : Theme.Ink);
+                r.Cells[5].Style.ForeColor = s.LossPct >= Analyzer.LossBad ? Theme.Down : (s.LossPct >= Analyzer.LossWarn ? Theme.Warn : Theme.Ink);
                 SetCell(r, 6, Fmt.Ms(s.Best));
                 SetCell(r, 7, s.Recv > 0 ? Fmt.Ms(s.Avg) : "-");
                 SetCell(r, 8, Fmt.Ms(s.Worst));

@@ -299,8 +299,8 @@ namespace TalteRio
                 // The loss colour thresholds are: 1% and above gives warn, 3% and above gives bad.
                 // The latency and jitter cells below use 80/150 ms and 20/40 ms, the same limits
                 // as the summary cards.
-                sb.Append("<td class=\"n ").Append(s.LossPct >= 3 ? "bad" : s.LossPct >= 1 ? "warn" : "").Append("\">").Append(Fmt.Pct(s.LossPct)).Append("</td>");
-                sb.Append("<td class=\"n\">").Append(Fmt.Ms(s.Best)).Append(" ms</td><td class=\"n ").Append(s.Avg >= 150 ? "bad" : s.Avg >= 80 ? "warn" : "").Append("\">").Append(Fmt.Ms(s.Avg)).Append(" ms</td><td class=\"n\">").Append(Fmt.Ms(s.Worst)).Append(" ms</td><td class=\"n ").Append(s.Jitter >= 40 ? "bad" : s.Jitter >= 20 ? "warn" : "").Append("\">").Append(Fmt.Ms(s.Jitter)).Append(" ms</td></tr>");
+                sb.Append("<td class=\"n ").Append(s.LossPct >= Analyzer.LossBad ? "bad" : s.LossPct >= Analyzer.LossWarn ? "warn" : "").Append("\">").Append(Fmt.Pct(s.LossPct)).Append("</td>");
+                sb.Append("<td class=\"n\">").Append(Fmt.Ms(s.Best)).Append(" ms</td><td class=\"n ").Append(s.Avg >= Analyzer.LatencyBad ? "bad" : s.Avg >= Analyzer.LatencyWarn ? "warn" : "").Append("\">").Append(Fmt.Ms(s.Avg)).Append(" ms</td><td class=\"n\">").Append(Fmt.Ms(s.Worst)).Append(" ms</td><td class=\"n ").Append(s.Jitter >= Analyzer.JitterBad ? "bad" : s.Jitter >= Analyzer.JitterWarn ? "warn" : "").Append("\">").Append(Fmt.Ms(s.Jitter)).Append(" ms</td></tr>");
             }
             sb.Append("</table>");
             foreach (Target t in d.Targets)
@@ -523,8 +523,8 @@ namespace TalteRio
             if (n > 0)
             {
                 Card(sb, "Maior perda", Fmt.Pct(worstLoss), worstLevel == Level.Bad ? "c-bad" : worstLevel == Level.Warn ? "c-warn" : "c-ok");
-                Card(sb, "Latência média", Fmt.Ms(worstAvg / n) + " ms", (worstAvg / n) >= 150 ? "c-bad" : (worstAvg / n) >= 80 ? "c-warn" : "c-ok");
-                Card(sb, "Maior jitter", Fmt.Ms(worstJit) + " ms", worstJit >= 40 ? "c-bad" : worstJit >= 20 ? "c-warn" : "c-ok");
+                Card(sb, "Latência média", Fmt.Ms(worstAvg / n) + " ms", (worstAvg / n) >= Analyzer.LatencyBad ? "c-bad" : (worstAvg / n) >= Analyzer.LatencyWarn ? "c-warn" : "c-ok");
+                Card(sb, "Maior jitter", Fmt.Ms(worstJit) + " ms", worstJit >= Analyzer.JitterBad ? "c-bad" : worstJit >= Analyzer.JitterWarn ? "c-warn" : "c-ok");
             }
             // The outage card always appears, even when it shows zero.
             int outs = d.InternetOutages().Count;
