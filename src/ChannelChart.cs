@@ -184,7 +184,7 @@ namespace TalteRio
                 // unlabelled to reduce clutter.
                 if (!ReferenceEquals(stronger[network.Channel], network))
                     continue;
-                if (network.Signal < 35 && !network.Own)
+                if (network.Signal < WifiSurvey.HearThreshold && !network.Own)
                     continue;
 
                 string label = network.Ssid.Length > 0 ? network.Ssid : "(oculta)";

@@ -473,7 +473,7 @@ namespace TalteRio
                 // interferer is labelled only as "sua conexão".
                 string note = n.Own ? "sua conexão"
                     : n.SameNetwork ? "sua rede (outro rádio/ponto)"
-                    : w.Interferers.Contains(n) ? (n.Signal >= 60 ? "interfere (forte)" : "interfere")
+                    : w.Interferers.Contains(n) ? (n.Signal >= WifiSurvey.StrongThreshold ? "interfere (forte)" : "interfere")
                     : "";
                 int row = gridWifi.Rows.Add(n.Ssid.Length > 0 ? n.Ssid : "(rede oculta)",
                     n.Signal + "%", n.BandShort, n.Channel, n.Radio, note, n.Bssid);
@@ -484,7 +484,7 @@ namespace TalteRio
                 }
                 // Column 5 is "obs". Own-network notes are blue. Everything else is coloured by
                 // signal, even when the note is empty.
-                r.Cells[5].Style.ForeColor = n.Own || n.SameNetwork ? Theme.Blue500 : (n.Signal >= 60 ? Theme.Down : Theme.Warn);
+                r.Cells[5].Style.ForeColor = n.Own || n.SameNetwork ? Theme.Blue500 : (n.Signal >= WifiSurvey.StrongThreshold ? Theme.Down : Theme.Warn);
             }
         }
 

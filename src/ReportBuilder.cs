@@ -156,9 +156,7 @@ namespace TalteRio
             if (d.Speed != null)
             {
                 sb.AppendLine();
-                // The 6 connections and 10 s per direction are written as literals here and again
-                // in the HTML method. Both places have to change together.
-                sb.AppendLine("VELOCIDADE (servidor " + d.Speed.Server + ", " + 6 + " conexões, " + 10 + " s cada sentido)");
+                sb.AppendLine("VELOCIDADE (servidor " + d.Speed.Server + ", " + SpeedTest.Streams + " conexões, " + SpeedTest.Seconds + " s cada sentido)");
                 sb.AppendLine("  Download: " + Fmt.Mbps(d.Speed.DownMbps) + "   Upload: " + Fmt.Mbps(d.Speed.UpMbps) + (d.Speed.Error.Length > 0 ? "   (" + d.Speed.Error + ")" : ""));
             }
 
@@ -387,7 +385,7 @@ namespace TalteRio
             sb.Append("Jitter: variação média entre respostas consecutivas. Rota (MTR): pacotes com TTL crescente, um fluxo por salto, como no WinMTR. ");
             // When no speed test ran, the default server name still appears in the method
             // description.
-            sb.Append("Velocidade: ").Append(6).Append(" conexões HTTPS simultâneas com ").Append(H(d.Speed != null ? d.Speed.Server : "speed.cloudflare.com")).Append(", ").Append(10).Append(" s por sentido, descartando o início. ");
+            sb.Append("Velocidade: ").Append(SpeedTest.Streams).Append(" conexões HTTPS simultâneas com ").Append(H(d.Speed != null ? d.Speed.Server : "speed.cloudflare.com")).Append(", ").Append(SpeedTest.Seconds).Append(" s por sentido, descartando o início. ");
             sb.Append("Quedas: 3 ou mais pacotes seguidos perdidos em todos os destinos externos ao mesmo tempo. ");
             sb.Append("Os horários são do relógio deste computador.</p></div>");
 
@@ -421,7 +419,7 @@ namespace TalteRio
             // network, then interferers. At 60% signal and above an interferer is "forte".
             if (n.Own) return "sua conexão";
             if (n.SameNetwork) return "sua rede (outro rádio/ponto)";
-            if (w.Interferers.Contains(n)) return n.Signal < 60 ? "interfere" : "interfere (forte)";
+            if (w.Interferers.Contains(n)) return n.Signal < WifiSurvey.StrongThreshold ? "interfere" : "interfere (forte)";
             return "";
         }
 
@@ -464,9 +462,7 @@ namespace TalteRio
                 // "interfere"/"forte" wording in WifiStatus changes the colouring.
                 sb.Append("<tr><td>").Append(n.Own ? "<b>" : "").Append(H(n.Ssid.Length > 0 ? n.Ssid : "(rede oculta)")).Append(n.Own ? "</b>" : "").Append("</td><td class=\"n\">").Append(n.Signal).Append("%</td><td>").Append(H(n.BandShort)).Append("</td><td class=\"n\">").Append(n.Channel).Append("</td><td class=\"muted\">").Append(H(n.Radio)).Append("</td><td class=\"").Append(st.StartsWith("interfere") ? (st.Contains("forte") ? "bad" : "warn") : "").Append("\">").Append(H(st)).Append("</td><td><code>").Append(H(n.Bssid)).Append("</code></td></tr>");
             }
-            // The 35% and 60% figures are written as literals in this note. They must match
-            // whatever limits produce Interferers and the "forte" label.
-            sb.Append("</table><p class=\"muted\">Interfere = rede vizinha no mesmo canal (em 2,4 GHz, também canais a menos de 5 de distância) com sinal a partir de ").Append(35).Append("%. Forte = a partir de ").Append(60).Append("%.</p></div>");
+            sb.Append("</table><p class=\"muted\">Interfere = rede vizinha no mesmo canal (em 2,4 GHz, também canais a menos de 5 de distância) com sinal a partir de ").Append(WifiSurvey.HearThreshold).Append("%. Forte = a partir de ").Append(WifiSurvey.StrongThreshold).Append("%.</p></div>");
         }
 
         static void WifiText(StringBuilder sb, Diagnosis d)
