@@ -16,7 +16,7 @@ namespace TalteRio
         /// </summary>
         static Http()
         {
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); } // TLS 1.2 e 1.3
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             // The speed test opens six parallel streams to one host. A lower per-host limit would
             // queue some of them behind the others.

@@ -209,7 +209,7 @@ namespace TalteRio
             long bytesAt = -1; double secAt = 0;
             long prevB = 0; double prevS = 0;
             // Runs 11.5 s. After the 1.5 s warmup, about 10 s are measured.
-            while (sw.ElapsedMilliseconds < (Seconds + 1.5) * 1000 && !cancel())
+            while (sw.ElapsedMilliseconds < Seconds * 1000 + WarmupMs && !cancel())
             {
                 Thread.Sleep(250);
                 long now = Interlocked.Read(ref total);
