@@ -502,24 +502,23 @@ namespace TalteRio
         static void Cards(StringBuilder sb, Diagnosis d)
         {
             // Loss and jitter track the worst value over the IPv4 external targets. Latency is
-            // summed and divided by n, so the card shows the mean of the per-target averages, not
-            // the worst.
-            double worstLoss = 0, worstAvg = 0, worstJit = 0; int n = 0; Level worstLevel = Level.Ok;
+            // summed and divided by n, so the card shows the mean of the per-target averages.
+            double worstLoss = 0, sumAvg = 0, worstJit = 0; int n = 0; Level worstLevel = Level.Ok;
             foreach (Target t in d.ExternalV4())
             {
-                PingStats k = t.PingSnapshot();
+                PingStats s = t.PingSnapshot();
                 // Targets with nothing sent or nothing received do not count. If every target was
                 // silent, n stays 0 and the three ping cards are left out.
-                if (k.Sent == 0 || k.Recv == 0) continue;
-                worstLoss = Math.Max(worstLoss, k.LossPct);
-                if (Analyzer.LossLevel(k) > worstLevel) worstLevel = Analyzer.LossLevel(k);
-                worstAvg += k.Avg; worstJit = Math.Max(worstJit, k.Jitter); n++;
+                if (s.Sent == 0 || s.Recv == 0) continue;
+                worstLoss = Math.Max(worstLoss, s.LossPct);
+                if (Analyzer.LossLevel(s) > worstLevel) worstLevel = Analyzer.LossLevel(s);
+                sumAvg += s.Avg; worstJit = Math.Max(worstJit, s.Jitter); n++;
             }
             sb.Append("<div class=\"cards\">");
             if (n > 0)
             {
                 Card(sb, "Maior perda", Fmt.Pct(worstLoss), worstLevel == Level.Bad ? "c-bad" : worstLevel == Level.Warn ? "c-warn" : "c-ok");
-                Card(sb, "Latência média", Fmt.Ms(worstAvg / n) + " ms", (worstAvg / n) >= Analyzer.LatencyBad ? "c-bad" : (worstAvg / n) >= Analyzer.LatencyWarn ? "c-warn" : "c-ok");
+                Card(sb, "Latência média", Fmt.Ms(sumAvg / n) + " ms", (sumAvg / n) >= Analyzer.LatencyBad ? "c-bad" : (sumAvg / n) >= Analyzer.LatencyWarn ? "c-warn" : "c-ok");
                 Card(sb, "Maior jitter", Fmt.Ms(worstJit) + " ms", worstJit >= Analyzer.JitterBad ? "c-bad" : worstJit >= Analyzer.JitterWarn ? "c-warn" : "c-ok");
             }
             // The outage card always appears, even when it shows zero.
