@@ -19,7 +19,7 @@ namespace TalteRio
             {
                 string o = Environment.GetEnvironmentVariable("TALTERIO_CONFIG");
                 if (!string.IsNullOrEmpty(o)) return o;
-                return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NT LinkTest", "config.ini");
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NT LinkTest", "config.ini");
             }
         }
 

@@ -389,8 +389,8 @@ namespace TalteRio
             gridWifi.Columns["obs"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
 
             TableLayoutPanel split = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = Theme.BgAlt };
-            split.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 48f));
-            split.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 52f));
+            split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 48f));
+            split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 52f));
             Control cChart = Bordered(channelChart), cGrid = Bordered(gridWifi);
             cChart.Margin = new Padding(0, 0, Theme.S(6), 0);
             cGrid.Margin = new Padding(Theme.S(6), 0, 0, 0);
@@ -512,10 +512,10 @@ namespace TalteRio
             layout.RowCount = 4;
             layout.ColumnCount = 1;
             layout.BackColor = Theme.BgAlt;
-            layout.RowStyles.Add(new RowStyle(System.Windows.Forms.SizeType.AutoSize));
-            layout.RowStyles.Add(new RowStyle(System.Windows.Forms.SizeType.Percent, 50.0f));
-            layout.RowStyles.Add(new RowStyle(System.Windows.Forms.SizeType.AutoSize));
-            layout.RowStyles.Add(new RowStyle(System.Windows.Forms.SizeType.Percent, 50.0f));
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50.0f));
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50.0f));
             // Each section title takes an auto-sized row, and the two grids split the remaining
             // height 50/50.
             layout.Controls.Add(Section("DNS: consulta direta a cada servidor, sem o cache do Windows"), 0, 0);
@@ -546,8 +546,8 @@ namespace TalteRio
             layout.ColumnCount = 2;
             layout.RowCount = 1;
             layout.BackColor = Theme.BgAlt;
-            layout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 50f));
-            layout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 50f));
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
             Control left = Bordered(gridLocal), right = Bordered(txtLocalRaw);
             left.Margin = new Padding(0, 0, Theme.S(6), 0);
             right.Margin = new Padding(Theme.S(6), 0, 0, 0);
