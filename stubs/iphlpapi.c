@@ -150,6 +150,26 @@ static int wait_readable(int fd, int64_t deadline)
     }
 }
 
+/* Next datagram before deadline: its length, or -1 (status set to a timeout when it ran out). */
+static ssize_t recv_before(int fd, int64_t deadline, uint8_t *buf, void *from,
+                           socklen_t fromlen, int64_t *got, uint32_t *status)
+{
+    for (;;) {
+        int w = wait_readable(fd, deadline);
+        if (w == 0)
+            *status = IP_REQ_TIMED_OUT;
+        if (w <= 0)
+            return -1;
+        socklen_t fl = fromlen;
+        ssize_t n = recvfrom(fd, buf, RECV_BUF, MSG_DONTWAIT, from, &fl);
+        *got = now_ns();
+        if (n >= 0)
+            return n;
+        if (errno != EAGAIN && errno != EWOULDBLOCK && errno != EINTR)
+            return -1;
+    }
+}
+
 static uint32_t rtt_ms(int64_t sent, int64_t got)
 {
     int64_t d = got - sent;
@@ -253,23 +273,11 @@ EXPORT uint32_t IcmpSendEcho2(void *handle, void *event, void *apcRoutine,
         goto fail;
 
     for (;;) {
-        int w = wait_readable(fd, deadline);
-        if (w < 0)
-            goto fail;
-        if (w == 0) {
-            status = IP_REQ_TIMED_OUT;
-            goto fail;
-        }
         struct sockaddr_in from;
-        socklen_t fl = sizeof from;
-        ssize_t n = recvfrom(fd, buf, RECV_BUF, MSG_DONTWAIT,
-                             (struct sockaddr *)&from, &fl);
-        int64_t got = now_ns();
-        if (n < 0) {
-            if (errno == EAGAIN || errno == EWOULDBLOCK || errno == EINTR)
-                continue;
+        int64_t got;
+        ssize_t n = recv_before(fd, deadline, buf, &from, sizeof from, &got, &status);
+        if (n < 0)
             goto fail;
-        }
         if (n < 20)
             continue;
         size_t ihl = (size_t)(buf[0] & 0x0f) * 4;
@@ -395,23 +403,11 @@ EXPORT uint32_t Icmp6SendEcho2(void *handle, void *event, void *apcRoutine,
         goto fail;
 
     for (;;) {
-        int w = wait_readable(fd, deadline);
-        if (w < 0)
-            goto fail;
-        if (w == 0) {
-            status = IP_REQ_TIMED_OUT;
-            goto fail;
-        }
         struct sockaddr_in6 from;
-        socklen_t fl = sizeof from;
-        ssize_t n = recvfrom(fd, buf, RECV_BUF, MSG_DONTWAIT,
-                             (struct sockaddr *)&from, &fl);
-        int64_t got = now_ns();
-        if (n < 0) {
-            if (errno == EAGAIN || errno == EWOULDBLOCK || errno == EINTR)
-                continue;
+        int64_t got;
+        ssize_t n = recv_before(fd, deadline, buf, &from, sizeof from, &got, &status);
+        if (n < 0)
             goto fail;
-        }
         if (n < 8)
             continue;
         uint32_t st;
